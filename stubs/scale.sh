@@ -4,7 +4,6 @@
 # Makes a pty pair with socat, one end at PORTNAME (what the service opens), and once that end is
 # open writes frames to the other end, ten a second without a pause: STX, " 1   ", the weight in
 # six digits, "    00", CR LF. Each weight is sent for five frames, then the last one is held.
-# It ends when the port is closed.
 port=$1
 shift
 mkdir -p "$(dirname "$port")"

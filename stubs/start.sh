@@ -24,3 +24,4 @@ trap 'kill -TERM $service_pid' INT TERM
 wait $service_pid
 wait $service_pid
 kill $scale_pid $host_pid
+wait

@@ -203,6 +203,7 @@ namespace ScaleSerialService
                             {
                                 if (SerialPort.IsOpen)
                                 {
+                                    SerialPort.BaseStream.EndRead(ar);
                                     int com = 0;
                                     string writeData = string.Empty;
                                     // As in the DataReceived handler, reads up to carriage return.
@@ -218,7 +219,7 @@ namespace ScaleSerialService
                                     // Also strips the STX control character (0x02) that can start
                                     // a scale frame.
                                     writeData = writeData.Replace("\x0002", string.Empty);
-                                    writeData.TrimEnd();
+                                    writeData = writeData.TrimEnd();
                                     int length = writeData.Length;
                                     // Lines shorter than TextLength from the global entry are
                                     // treated as noise and dropped without being written or sent.
@@ -282,7 +283,7 @@ namespace ScaleSerialService
                 // check number, of lines
                 StringBuilder txt = new StringBuilder();
                 StreamReader file = new System.IO.StreamReader(pathfilename);
-                string[] seperator = { "\r\n" };
+                string[] seperator = { Environment.NewLine };
                 // Empty entries are removed so blank lines don't count toward the line limit.
                 string[] fileContent = file.ReadToEnd().Split(seperator, StringSplitOptions.RemoveEmptyEntries);
 

@@ -99,6 +99,7 @@ namespace ScaleSerialService.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string settings = folder + ".txt";
+            string log = folder + "\\ Line1Log.txt";
             File.WriteAllText(settings, string.Format(global + string.Format(Scale, "true"), folder));
             var scaleList = ScaleSerialController.GetScaleEntity(settings);
             var scaleReader = new ScaleSerialReader(new string[0]);
@@ -106,8 +107,8 @@ namespace ScaleSerialService.Tests
             scaleReader.scaleentity = scaleList.Where(w => w.ServiceName == "[Line1]").FirstOrDefault();
             scaleReader.scalelist = scaleList;
             new Thread(() => scaleReader.TestStartupAndStop(new string[0])) { IsBackground = true }.Start();
-            ServiceRun.Wait(() => File.Exists(folder + "\\ Line1Log.txt"));
-            return Tuple.Create(scaleReader, folder + "\\ Line1Log.txt");
+            ServiceRun.Wait(() => File.Exists(log));
+            return Tuple.Create(scaleReader, log);
         }
     }
 }

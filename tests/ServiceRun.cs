@@ -57,13 +57,11 @@ namespace ScaleSerialService.Tests
 
         public string Log
         {
-            get { return Read(" Line1Log.txt"); }
-        }
-
-        public string Read(string file)
-        {
-            string path = Path.Combine(Folder, file);
-            return File.Exists(path) ? File.ReadAllText(path) : "";
+            get
+            {
+                string path = Path.Combine(Folder, " Line1Log.txt");
+                return File.Exists(path) ? File.ReadAllText(path) : "";
+            }
         }
 
         public static void Wait(Func<bool> done)

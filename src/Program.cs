@@ -1,6 +1,7 @@
 using ScaleSerialService.Functions;
 using ScaleSerialService.Model;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -81,6 +82,7 @@ namespace ScaleSerialService
 
             else
             {
+                var ServicesToRun = new List<ServiceBase>();
                 foreach (var scaleentity in scaleList.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
                     var serviceName = scaleentity.Replace("[", "").Replace("]", "").Trim();
@@ -118,12 +120,11 @@ namespace ScaleSerialService
                     scaleReader.scaleentity.UserName,
                     };
 
-                    ServiceBase[] ServicesToRun;
-                    ServicesToRun = new ServiceBase[] { scaleReader};
-                    // ServiceBase.Run blocks until the service stops, so inside this loop a later
-                    // scale is only reached after the previous one has ended.
-                    ServiceBase.Run(ServicesToRun);
+                    ServicesToRun.Add(scaleReader);
                 }
+                // Every scale's service is handed to the one ServiceBase.Run call, which blocks
+                // until they have all stopped.
+                ServiceBase.Run(ServicesToRun.ToArray());
              
             }
         }

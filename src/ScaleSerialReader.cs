@@ -82,7 +82,7 @@ namespace ScaleSerialService
         {
             // The port is disposed only when it is still open. It may already be closed by
             // SendToUser before Stop is called.
-            if (SerialPort.IsOpen)
+            if (SerialPort != null && SerialPort.IsOpen)
             {
                 SerialPort.DataReceived -= SerialPortOnDataReceived;
                 SerialPort.Dispose();
@@ -196,16 +196,17 @@ namespace ScaleSerialService
                     if (SerialPort.IsOpen)
                     {
                         // Each completed read re-arms itself by calling kickoffRead at the end, so
-                        // reading goes on for as long as the port stays open.
-                        SerialPort.BaseStream.BeginRead(buffer, 0, buffer.Length,ar =>
+                        // reading goes on for as long as the port stays open. BeginRead takes one
+                        // character, the first of a line, and ReadChar reads the rest below.
+                        SerialPort.BaseStream.BeginRead(buffer, 0, 1,ar =>
                         {
                             try
                             {
                                 if (SerialPort.IsOpen)
                                 {
                                     SerialPort.BaseStream.EndRead(ar);
-                                    int com = 0;
-                                    string writeData = string.Empty;
+                                    int com = buffer[0];
+                                    string writeData = Convert.ToChar(com).ToString();
                                     // As in the DataReceived handler, reads up to carriage return.
                                     // ReadChar waits at most the 500 ms ReadTimeout.
                                     while (com != 13 && SerialPort.IsOpen)
@@ -247,10 +248,10 @@ namespace ScaleSerialService
                                     }
                                 }
                             }
-                            catch (IOException ioex)
+                            catch (Exception ioex)
                             {
-                                // Only IOException is caught here. Reading continues after it is
-                                // logged, because kickoffRead is called next.
+                                // A read error or timeout is logged, and reading continues because
+                                // kickoffRead is called next.
                                 ScaleLog(scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault(), "Error InnerException : " + (ioex.InnerException != null ? ioex.InnerException.Message : ioex.Message) + " " + DateTime.Now);
 
                             }
@@ -319,6 +320,7 @@ namespace ScaleSerialService
             }
             catch (Exception ex)
             {
+                ScaleLog(entity, "Error : " + ex.Message + " " + DateTime.Now);
             }
         }
         private System.Text.StringBuilder deleteScaleText(int counter, string[] fileContent)

@@ -18,8 +18,9 @@ namespace ScaleSerialService.Tests
         {
             string address = Host.FreeAddress() + "app/";
             using (var host = new Host(address, 200))
-            using (var run = new ServiceRun(string.Format(Global, address, 100) + string.Format(Scale, "true"),
-                "\x02 1   000120    00\r\n", "\x02                 \r\n", "\x02 1   000250    00   \r\n", "\x02 1   000\r\n"))
+            // Lines end in CR alone, so no LF is left over to start the next read.
+            using (var run = new ServiceRun("Line1", string.Format(Global, address, 100) + string.Format(Scale, "true"),
+                "\x02 1   000120    00\r", "\x02                 \r", "\x02 1   000\r", "\x02 1   000250    00   \r"))
             {
                 ServiceRun.Wait(() => host.Bodies.Count(b => b.Contains("000120")) > 1 && host.Bodies.Count(b => b.Contains("000250")) > 1);
 
@@ -38,13 +39,15 @@ namespace ScaleSerialService.Tests
         [Fact]
         public void TextFileIsTrimmedAndHasNoDateTimeWithoutShowDateTime()
         {
-            using (var run = new ServiceRun(string.Format(Global, "", 3) + string.Format(Scale, "false"), "\x02 1   000120    00\r\n"))
+            // Each line is followed by 700 ms of silence, longer than the read timeout.
+            using (var run = new ServiceRun("Line1", string.Format(Global, "", 3) + string.Format(Scale, "false"), "\x02 1   000120    00\r\n", "", "", "", "", "", "", ""))
             {
                 ServiceRun.Wait(() => run.Log.Contains("Serial Port open"));
                 Thread.Sleep(3000);
 
+                Assert.False(run.Service.HasExited);
                 var lines = File.ReadAllLines(Path.Combine(run.Folder, "Line1.txt"));
-                Assert.InRange(lines.Length, 1, 4);
+                Assert.InRange(lines.Length, 2, 4);
                 Assert.All(lines, line => Assert.Equal(" 1   000120    00", line));
             }
         }
@@ -52,11 +55,30 @@ namespace ScaleSerialService.Tests
         [Fact]
         public void UnreachableHostStopsTheService()
         {
-            using (var run = new ServiceRun(string.Format(Global, Host.FreeAddress(), 10) + string.Format(Scale, "true"), "\x02 1   000120    00\r\n"))
+            using (var run = new ServiceRun("Line1", string.Format(Global, Host.FreeAddress(), 10) + string.Format(Scale, "true"), "\x02 1   000120    00\r\n"))
             {
-                Assert.True(run.Service.WaitForExit(15000));
+                // Under mono-service, Stop runs OnStop and the process goes on; reading has ended.
+                ServiceRun.Wait(() => run.Log.Contains("Service stop"));
+                Thread.Sleep(1000);
+                string text = File.ReadAllText(Path.Combine(run.Folder, "Line1.txt"));
+                Thread.Sleep(1000);
+
+                Assert.Equal(text, File.ReadAllText(Path.Combine(run.Folder, "Line1.txt")));
                 Assert.Contains("Error : ", run.Log);
                 Assert.Contains("Service stop", run.Log);
+            }
+        }
+
+        [Fact]
+        public void EachScaleSectionCanRunAsItsService()
+        {
+            using (var run = new ServiceRun("Line2", string.Format(Global, "", 100) + string.Format(Scale, "false") + string.Format(Scale, "false").Replace("Line1", "Line2"), "\x02 1   000120    00\r\n"))
+            {
+                string file = Path.Combine(run.Folder, "Line2.txt");
+                ServiceRun.Wait(() => run.Log.Contains("Serial Port open") && File.Exists(file) && File.ReadAllText(file).Contains("000120"));
+
+                Assert.Contains("Serial Port open", run.Log);
+                Assert.Contains(" 1   000120    00", File.ReadAllText(file));
             }
         }
 

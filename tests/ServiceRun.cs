@@ -6,17 +6,20 @@ using System.Threading;
 namespace ScaleSerialService.Tests
 {
     /// <summary>
-    /// The built service in a folder of its own, started by mono-service with the given settings,
-    /// and a scale on a socat pty that sends the given frames in turn, ten a second.
+    /// The built service in a folder of its own, started by mono-service with the given settings as
+    /// the service of the given scale section, and a scale on a socat pty that sends the given
+    /// frames in turn, ten a second.
     /// </summary>
     class ServiceRun : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         public readonly Process Service;
         readonly Process scale;
+        readonly string service;
 
-        public ServiceRun(string settings, params string[] frames)
+        public ServiceRun(string service, string settings, params string[] frames)
         {
+            this.service = service;
             string build = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Folder);
             foreach (var file in Directory.GetFiles(build))
@@ -45,7 +48,7 @@ namespace ScaleSerialService.Tests
             }) { IsBackground = true }.Start();
             Wait(() => File.Exists(Folder + "/tty"));
 
-            var start = new ProcessStartInfo("mono-service", string.Format("--no-daemon -l:{0}/lock {0}/ScaleSerialService.exe", Folder))
+            var start = new ProcessStartInfo("mono", string.Format("/usr/lib/mono/4.5/mono-service.exe -l:{0}/lock \"-n:braneTra {1}\" {0}/ScaleSerialService.exe", Folder, service))
             {
                 UseShellExecute = false,
             };
@@ -59,7 +62,7 @@ namespace ScaleSerialService.Tests
         {
             get
             {
-                string path = Path.Combine(Folder, " Line1Log.txt");
+                string path = Path.Combine(Folder, " " + service + "Log.txt");
                 return File.Exists(path) ? File.ReadAllText(path) : "";
             }
         }

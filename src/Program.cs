@@ -34,11 +34,11 @@ namespace ScaleSerialService
             {
                 // The "[global]" section holds shared settings rather than a scale, so it gets no
                 // service of its own.
-                foreach (var scaleentity in scaleList.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var sectionHeader in scaleList.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
                     // A section header such as "[Line1] " becomes "Line1", which forms both the
                     // service name and the event log name.
-                    var serviceName = scaleentity.Replace("[", "").Replace("]", "").Trim();
+                    var serviceName = sectionHeader.Replace("[", "").Replace("]", "").Trim();
                     var scaleReader = new ScaleSerialReader(args);
                     // The installed Windows service name must match this string, or the service
                     // control manager will not start it.
@@ -52,13 +52,13 @@ namespace ScaleSerialService
                     scaleReader.CanShutdown = true;
                     scaleReader.CanStop = true;
 
-                    scaleReader.scaleentity = scaleList.Where(w => w.ServiceName == scaleentity).FirstOrDefault();
+                    scaleReader.scaleentity = scaleList.Where(w => w.ServiceName == sectionHeader).FirstOrDefault();
                     scaleReader.scalelist = scaleList;
 
                     // The argument order is fixed: baud rate, database, data bits, file name, file
                     // path, handshake, interface, parity, password, port, device, server, service
                     // name, stop bits, user name.
-                    var _ = new string[]{
+                    var startArgs = new string[]{
                     scaleReader.scaleentity.BaudRate.ToString(),
                     scaleReader.scaleentity.DatabaseName,
                     scaleReader.scaleentity.DataBit.ToString(),
@@ -76,16 +76,16 @@ namespace ScaleSerialService
                     scaleReader.scaleentity.UserName,
                     };
 
-                    scaleReader.TestStartupAndStop(_);
+                    scaleReader.TestStartupAndStop(startArgs);
                 }
             }
 
             else
             {
                 var ServicesToRun = new List<ServiceBase>();
-                foreach (var scaleentity in scaleList.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
+                foreach (var sectionHeader in scaleList.Where(w => w.ServiceName != "[global]").Select(s => s.ServiceName))
                 {
-                    var serviceName = scaleentity.Replace("[", "").Replace("]", "").Trim();
+                    var serviceName = sectionHeader.Replace("[", "").Replace("]", "").Trim();
                     var scaleReader = new ScaleSerialReader(args);
                     scaleReader.ServiceName = "braneTra " + serviceName;
 
@@ -99,10 +99,10 @@ namespace ScaleSerialService
 
                     // Looks the entry up again by its raw bracketed name; if two entries share a
                     // name, the first one wins.
-                    scaleReader.scaleentity = scaleList.Where(w => w.ServiceName == scaleentity).FirstOrDefault();
+                    scaleReader.scaleentity = scaleList.Where(w => w.ServiceName == sectionHeader).FirstOrDefault();
                     scaleReader.scalelist = scaleList;
 
-                    var _ = new string[]{
+                    var startArgs = new string[]{
                     scaleReader.scaleentity.BaudRate.ToString(),
                     scaleReader.scaleentity.DatabaseName,
                     scaleReader.scaleentity.DataBit.ToString(),

@@ -393,8 +393,8 @@ namespace ScaleSerialService
             var setting = string.Format("{0}", globalentity.i21Host);
             // Builds the Basic credential "weighingScale:scale:<CompanyName>:1:0", which is then
             // Base64-encoded from UTF-8 bytes.
-            var base64WindowsAuth = string.Format("{0}:scale:{1}:1:{2}", "weighingScale", globalentity.CompanyName,0);
-            var authValue = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(base64WindowsAuth));
+            var credentials = string.Format("{0}:scale:{1}:1:{2}", "weighingScale", globalentity.CompanyName,0);
+            var authValue = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials));
 
             using (HttpClient client = new HttpClient())
             {
@@ -457,7 +457,7 @@ namespace ScaleSerialService
             int counter = 0;
             while (counter <= 500000)
             {
-                bool btrue = false;
+                bool sendZeroReading = false;
                 Thread.Sleep(1000);
                 Task t = Task.Run(() =>
                 {
@@ -467,7 +467,7 @@ namespace ScaleSerialService
                     switch (counter.ToString().Length)
                     {
                         case 1:
-                            btrue = true;
+                            sendZeroReading = true;
                             txt = "00000" + counter;
                             break;
                         case 2:
@@ -487,7 +487,7 @@ namespace ScaleSerialService
                             break;
                     }
                     SendToUser(scaleentity, scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault(), " 1   " + txt + "    00 DT=" + DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    if (btrue)
+                    if (sendZeroReading)
                     {
                         SendToUser(scaleentity, scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault(), " 1   000000    00 DT=" + DateTime.Now.ToString("yyyyMMddHHmmss"));
                     }

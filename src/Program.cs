@@ -25,7 +25,6 @@ namespace ScaleSerialService
             // anything.
             if (!File.Exists(scaleFile))
                 return;
-            var controller = new ScaleSerialController();
             var scaleList = ScaleSerialController.GetScaleEntity(scaleFile);
             
             // When run from a console, each scale is started and stopped once as a test, one after

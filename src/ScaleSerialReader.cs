@@ -118,7 +118,6 @@ namespace ScaleSerialService
 
         private void SerialPortOnErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
-            SerialPort sp = (SerialPort)sender;
         }
 
         private void SerialPortOnDataReceived(object sender, SerialDataReceivedEventArgs e)
@@ -185,7 +184,6 @@ namespace ScaleSerialService
         {
             
             ScaleEntity globalentity = scalelist.Where(w => w.ServiceName == "[global]").FirstOrDefault();
-                int limit = scaleentity.LineLimit == true ? 3 : 1;
                 const int BytesToRead = 2000;
                 byte[] buffer = new byte[BytesToRead];
 
@@ -390,7 +388,6 @@ namespace ScaleSerialService
         async Task SendToUser(ScaleEntity entity, ScaleEntity globalentity, object strDeviceData = null)
         {
 
-            var setting = string.Format("{0}", globalentity.i21Host);
             // Builds the Basic credential "weighingScale:scale:<CompanyName>:1:0", which is then
             // Base64-encoded from UTF-8 bytes.
             var credentials = string.Format("{0}:scale:{1}:1:{2}", "weighingScale", globalentity.CompanyName,0);
@@ -402,7 +399,7 @@ namespace ScaleSerialService
                 {
                     // i21Host is a host with an optional path, and the http scheme is always
                     // prefixed.
-                    client.BaseAddress = new Uri(string.Format("{0}://{1}", "http", setting));
+                    client.BaseAddress = new Uri(string.Format("{0}://{1}", "http", globalentity.i21Host));
                     // Cuts the base path at its last "/". For example, host "srv/app/" gives
                     // AbsolutePath "/app/" and apiPath "/app", so the post goes to
                     // "/app/grain/api/...". A bare host gives "" and "/grain/api/...".
